@@ -12,7 +12,9 @@ namespace BcOfficeManaged
     {
         public static readonly string m_Lic = "Aspose.Total.NET.lic";
         internal Dictionary<string, AsposeEngineType> m_EngineTypes;
-        private bool m_fRealExt;
+        // True until a file is opened under another real type, so that SaveDocument before any open gives
+        // Res_NotOpened.
+        private bool m_fRealExt = true;
         private bool m_fDeleteCopy;
         private IDocAccess m_CurrentEngine;
         private CWordProcess m_WordEngine;
@@ -370,7 +372,7 @@ namespace BcOfficeManaged
             public string ConvertValueToString(IProperty prop)
             {
                 string result = string.Empty;
-                if (prop.PropType == PropertyTypes.Type_Date && !string.IsNullOrEmpty(this.DateTimeFormat))
+                if (prop.PropType == PropertyTypes.Type_Date && !string.IsNullOrEmpty(this.DateTimeFormat) && prop.PropertyValue != null)
                 {
                     try
                     {
