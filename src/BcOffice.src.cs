@@ -12,7 +12,7 @@ namespace BcOfficeManaged
     {
         public static readonly string m_Lic = "Aspose.Total.NET.lic";
         internal Dictionary<string, AsposeEngineType> m_EngineTypes;
-        // True until a file is opened under another real type, so that SaveDocument before any open gives
+        // OpenDocument sets it for each file; it starts true so that SaveDocument before any open gives
         // Res_NotOpened.
         private bool m_fRealExt = true;
         private bool m_fDeleteCopy;
