@@ -38,22 +38,9 @@ namespace Aspose.Cells
         {
             get
             {
-                string main = m_File.MainPart;
-                XDocument book = m_File.Xml(main);
-                if (book == null)
-                {
-                    return new List<Worksheet>();
-                }
-                List<OfficeFile.Rel> rels = m_File.Rels(main);
-                XNamespace ns = book.Root.Name.Namespace;
-                List<string> externalLinks = book.Descendants(ns + "externalReference").Select(e => Target(rels, e)).ToList();
-                return book.Descendants(ns + "sheet").Select(s => Target(rels, s)).Where(p => p != null).Select(p => new Worksheet(m_File, p, externalLinks)).ToList();
+                List<string> externalLinks = m_File.MainPartTargets("externalReference");
+                return m_File.MainPartTargets("sheet").Where(p => p != null).Select(p => new Worksheet(m_File, p, externalLinks)).ToList();
             }
-        }
-
-        private static string Target(List<OfficeFile.Rel> rels, XElement element)
-        {
-            return rels.FirstOrDefault(r => r.Id == (string)element.Attribute(OfficeFile.R + "id"))?.Target;
         }
 
         /// <summary>The format from the extension: ".xls" is the binary format, any other OOXML.</summary>

@@ -154,6 +154,23 @@ namespace Aspose
 
         internal string MainPart => Rels(string.Empty).FirstOrDefault(r => r.Kind == "officeDocument" && !r.External)?.Target;
 
+        /// <summary>
+        /// The targets that the main part's elements of this local name point to by r:id, in document order; null where
+        /// the relationship is missing. Empty for the binary formats.
+        /// </summary>
+        internal List<string> MainPartTargets(string localName)
+        {
+            string main = MainPart;
+            XDocument doc = Xml(main);
+            if (doc == null)
+            {
+                return new List<string>();
+            }
+            List<Rel> rels = Rels(main);
+            return doc.Descendants(doc.Root.Name.Namespace + localName)
+                .Select(e => rels.FirstOrDefault(r => r.Id == (string)e.Attribute(R + "id"))?.Target).ToList();
+        }
+
         private static string Resolve(string dir, string target)
         {
             var segments = target.StartsWith('/') ? new List<string>() : dir.Split('/', StringSplitOptions.RemoveEmptyEntries).ToList();

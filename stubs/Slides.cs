@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Xml.Linq;
 using Aspose.Slides.Export;
 
 namespace Aspose.Slides
@@ -94,16 +93,7 @@ namespace Aspose.Slides
         {
             get
             {
-                string main = m_File.MainPart;
-                XDocument presentation = m_File.Xml(main);
-                if (presentation == null)
-                {
-                    return new List<ISlide>();
-                }
-                List<OfficeFile.Rel> rels = m_File.Rels(main);
-                return presentation.Descendants(presentation.Root.Name.Namespace + "sldId")
-                    .Select(s => rels.FirstOrDefault(r => r.Id == (string)s.Attribute(OfficeFile.R + "id"))).Where(r => r != null)
-                    .Select(r => new Slide(m_File.Rels(r.Target))).ToList();
+                return m_File.MainPartTargets("sldId").Where(p => p != null).Select(p => (ISlide)new Slide(m_File.Rels(p))).ToList();
             }
         }
 
