@@ -239,13 +239,13 @@ namespace Aspose
         /// </summary>
         internal object Get(string name, bool custom)
         {
-            if (!Has(name, custom))
-            {
-                return null;
-            }
             if (custom)
             {
                 string stored = CustomName(name);
+                if (stored == null)
+                {
+                    return null;
+                }
                 if (IsBinary)
                 {
                     object value = m_Dsi.CustomProperties[stored];
@@ -253,6 +253,10 @@ namespace Aspose
                 }
                 XElement typed = CustomElement(stored).Elements().FirstOrDefault();
                 return FromText(typed?.Name.LocalName, typed?.Value ?? string.Empty);
+            }
+            if (!Has(name, false))
+            {
+                return null;
             }
             BuiltIn builtIn = s_BuiltIns[name];
             string text;
