@@ -500,6 +500,15 @@ namespace BcOfficeManaged
                                     m_fIsDirty = true;
                                 }
                             }
+                            else if (string.Compare(szPropName, "LastSavedTime", StringComparison.OrdinalIgnoreCase) == 0)
+                            {
+                                DateTime dateValueToChange = Convert.ToDateTime(Prop.PropertyValue);
+                                if (!dateValueToChange.Equals(DocProps.LastSavedTime))
+                                {
+                                    DocProps.LastSavedTime = dateValueToChange;
+                                    m_fIsDirty = true;
+                                }
+                            }
                             else if (string.Compare(szPropName, "Manager", StringComparison.OrdinalIgnoreCase) == 0)
                             {
                                 string szValueToChange = Convert.ToString(Prop.PropertyValue);

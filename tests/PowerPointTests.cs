@@ -41,7 +41,7 @@ namespace BcOfficeManaged.Tests
         {
             string path = Pptm();
             BcOfficeEngine engine = PastLicence(path);
-            var written = Write(engine, ("Author", "ANN"), ("RevisionNumber", "7"), ("c:Count", "7"));
+            var written = Write(engine, ("Author", "ANN"), ("RevisionNumber", "7"), ("c:Count", "7"), ("LastSavedTime", Utc(2023, 4, 5, 6, 7, 8)));
             Assert.All(written, p => Assert.True(p.IsValid));
             Assert.True(engine.GetIsDirty());
             var refused = Write(engine, ("c:Count", "abc"), ("AppVersion", "17.0"));
@@ -49,11 +49,12 @@ namespace BcOfficeManaged.Tests
             Assert.Equal(OfficeResCode.Res_OK, engine.SaveDocument());
 
             Assert.Equal(OfficeResCode.Res_OK, engine.OpenDocument(path, ""));
-            var p = Read(engine, "Author", "RevisionNumber", "c:Count", "AppVersion");
+            var p = Read(engine, "Author", "RevisionNumber", "c:Count", "AppVersion", "LastSavedTime");
             AssertProperty(p[0], "ANN", PropertyTypes.Type_String);
             AssertProperty(p[1], 7, PropertyTypes.Type_Int);
             AssertProperty(p[2], 7, PropertyTypes.Type_Int);
             AssertProperty(p[3], "16.0000", PropertyTypes.Type_String);
+            AssertProperty(p[4], Utc(2023, 4, 5, 6, 7, 8), PropertyTypes.Type_Date);
             using ZipArchive zip = ZipFile.OpenRead(path);
             Assert.Contains(MacroType, new StreamReader(zip.GetEntry("[Content_Types].xml").Open()).ReadToEnd());
         }
