@@ -1,4 +1,3 @@
-using BcOfficeManaged;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,7 +27,7 @@ namespace BcOfficeManaged
         }
         public IProperties CreatePropertiesCollection()
         {
-            return new BcOfficeEngine.CProperties();
+            return new CProperties();
         }
         public bool GetIsDirty()
         {
@@ -61,17 +60,17 @@ namespace BcOfficeManaged
                 szExt = Path.GetExtension(szRealExt).ToLower();
                 this.m_fRealExt = false;
             }
-            AsposeEngineType key = AsposeEngineType.AsposeUnknown;
-            if (this.m_EngineTypes.TryGetValue(szExt, out key))
+            AsposeEngineType eEngineType = AsposeEngineType.AsposeUnknown;
+            if (this.m_EngineTypes.TryGetValue(szExt, out eEngineType))
             {
                 // Reuses the open engine only when it already handles this type; a Visio file
                 // whose real type differs from its extension always goes through the switch so a
                 // fresh temporary copy is made.
-                if (this.m_CurrentEngine != null && this.m_CurrentEngine.GetEngineType() == key && (key != AsposeEngineType.AsposeVisioDoc || this.m_fRealExt))
+                if (this.m_CurrentEngine != null && this.m_CurrentEngine.GetEngineType() == eEngineType && (eEngineType != AsposeEngineType.AsposeVisioDoc || this.m_fRealExt))
                 {
                     return this.m_CurrentEngine.OpenDocument(szPath);
                 }
-                switch (key)
+                switch (eEngineType)
                 {
                     case AsposeEngineType.AsposeWordDoc:
                         if (this.m_WordEngine == null)
@@ -229,12 +228,12 @@ namespace BcOfficeManaged
         private string GetTempDirectory()
         {
             // Shared subfolder under the user's temp path; created on demand.
-            string text = Path.Combine(Path.GetTempPath(), "BCTemp\\Meridian");
-            if (!Directory.Exists(text))
+            string szTempDir = Path.Combine(Path.GetTempPath(), "BCTemp\\Meridian");
+            if (!Directory.Exists(szTempDir))
             {
-                Directory.CreateDirectory(text);
+                Directory.CreateDirectory(szTempDir);
             }
-            return text;
+            return szTempDir;
         }
         public void CloseDocument()
         {
@@ -349,7 +348,7 @@ namespace BcOfficeManaged
             /// </summary>
             public IProperty AddNewProperty()
             {
-                BcOfficeEngine.CProperty property = new BcOfficeEngine.CProperty();
+                CProperty property = new CProperty();
                 this.m_Properties.Add(property);
                 return property;
             }
