@@ -25,7 +25,7 @@ namespace BcOfficeManaged
         /// Any library type not listed here maps to Type_Unknown. ReadProperties takes that result
         /// to mean the property cannot be passed on, and leaves it marked invalid.
         /// </summary>
-        private PropertyTypes ExcellTypeToInternal(PropertyType excelType)
+        private PropertyTypes ExcelTypeToInternal(PropertyType excelType)
         {
             PropertyTypes eResType = PropertyTypes.Type_Unknown;
             switch (excelType)
@@ -179,7 +179,7 @@ namespace BcOfficeManaged
 
                     if (docProperty != null)
                     {
-                        Prop.PropType = ExcellTypeToInternal(docProperty.Type);
+                        Prop.PropType = ExcelTypeToInternal(docProperty.Type);
                         // A property with an unmapped type keeps Type_Unknown and no value is
                         // copied to it.
                         if (Prop.PropType != PropertyTypes.Type_Unknown)
